@@ -240,7 +240,7 @@ namespace SyneNex
                         kills = (int)s_zoneKills.GetValue(zd, null);
                     }
                 }
-                catch (Exception e) { Log.LogWarning("Zone meter: " + e.Message); return; }
+                catch (Exception e) { Log.LogWarning("Zone meter: " + e.Message); continue; }
 
                 // Wire order is level, kills, per, then the version byte; OnZone reads them in the
                 // same order.

@@ -67,6 +67,15 @@ namespace Tests
             Assert.Equal(new[] { new long[] { 1, 2, 25, 10, 1 }, new long[] { 1, 2, 25, 10, 1 } }, got2);
             Assert.Equal(new[] { new long[] { 1, 0, 0, 10, 1 }, new long[] { 1, 0, 0, 10, 1 } }, got3);
             Assert.Empty(got4);
+
+            // Reading peer 2's zone now throws inside StarLevelSystem; peer 3 is still served.
+            ValConfig.ZoneKillsPerLevelUp = null;
+            Frame(server, 8);
+            rpc2.Deliver();
+            rpc3.Deliver();
+            Assert.Contains("[Warning:SyneNex] Zone meter: ", Output);
+            Assert.Equal(2, got2.Count);
+            Assert.Equal(3, got3.Count);
         }
 
         [Fact]
