@@ -409,22 +409,21 @@ namespace SyneNex
                 s_round.Apply();
             }
 
-            var c = s_corners;
-            // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so c[0] and
-            // c[2] are the opposite corners.
-            img.rectTransform.GetWorldCorners(c);
+            // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so s_corners[0]
+            // and s_corners[2] are the opposite corners.
+            img.rectTransform.GetWorldCorners(s_corners);
             // Bottom-left and top-right in screen space (y up).
-            Vector2 blG = new Vector2(c[0].x, c[0].y), trG = new Vector2(c[2].x, c[2].y);
+            Vector2 bottomLeft = new Vector2(s_corners[0].x, s_corners[0].y), topRight = new Vector2(s_corners[2].x, s_corners[2].y);
 
             // At a 1440 px screen height and Scale 1, for example, u is about 1.33; heights below
             // 648 or above 2160 clamp to 0.6 or 2.
             float u = Scale.Value * Mathf.Clamp(Screen.height / 1080f, 0.6f, 2f);
             // Bar width follows the minimap, so it spans under the map.
-            float barW = Mathf.Max(120 * u, (trG.x - blG.x) * 0.9f);
+            float barW = Mathf.Max(120 * u, (topRight.x - bottomLeft.x) * 0.9f);
             float barH = 8 * u;
-            float x = (blG.x + trG.x) * 0.5f - barW * 0.5f;
+            float x = (bottomLeft.x + topRight.x) * 0.5f - barW * 0.5f;
             // Under the map.
-            float y = Screen.height - blG.y + OffsetY.Value * u + 16 * u;
+            float y = Screen.height - bottomLeft.y + OffsetY.Value * u + 16 * u;
 
             // Progress toward the next zone level: the kill counter is an
             // absolute total, so modulo by level size gives the position.
@@ -437,10 +436,9 @@ namespace SyneNex
                 s_lblLevel = s_level; s_lblInto = into; s_lblPer = s_per;
                 s_label = "Zone " + s_level + "  ·  " + into + " / " + s_per;
             }
-            string text = s_label;
             Color old = GUI.color;
             // The label extends 20*u past each end of the bar and sits just above it.
-            GUI.Label(new Rect(x - 20 * u, y - 17 * u, barW + 40 * u, 18 * u), text, Style(12 * u));
+            GUI.Label(new Rect(x - 20 * u, y - 17 * u, barW + 40 * u, 18 * u), s_label, Style(12 * u));
             GUI.color = new Color(0.05f, 0.04f, 0.03f, 0.75f);
             // A dark frame 1.5*u larger on every side, drawn first so the track and fill paint
             // over it.
