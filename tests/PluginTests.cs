@@ -26,7 +26,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J1_Load_BindsTheSettingsAndAddsTheMeterSwitchedOff()
+        public void Load_BindsTheSettingsAndAddsTheMeterSwitchedOff()
         {
             WriteCfg("[Server]\nSendInterval = 9\n");
             var client = new Side(2, false, false);
@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_Server_SendsEachReadyPeerItsOwnZone()
+        public void Server_SendsEachReadyPeerItsOwnZone()
         {
             var server = Server(true, new Vector3(3000, 0, 3000), 25);
             ZRoutedRpc rpc2, rpc3, rpc4;
@@ -79,7 +79,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_Server_WaitsAtLeastASecondAndFollowsTheZoneSettings()
+        public void Server_WaitsAtLeastASecondAndFollowsTheZoneSettings()
         {
             WriteCfg("[Server]\nSendInterval = 0.2\n");
             var server = Server(true, new Vector3(4000, 0, 4000), 3);
@@ -97,7 +97,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_ListenHost_FillsItsOwnMeterWithoutAPackage()
+        public void ListenHost_FillsItsOwnMeterWithoutAPackage()
         {
             var host = Server(false, new Vector3(6000, 0, 6000), 23);
             host.AddPlayer(new Vector3(6100, 0, 6100));
@@ -110,7 +110,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_Client_RegistersOncePerNetworkAndTakesThePackage()
+        public void Client_RegistersOncePerNetworkAndTakesThePackage()
         {
             var client = Client();
             Frame(client, 0);
@@ -131,7 +131,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_Client_DropsOutOfRangeValuesAndTakesOtherVersions()
+        public void Client_DropsOutOfRangeValuesAndTakesOtherVersions()
         {
             var client = Client();
             Frame(client, 0);
@@ -155,7 +155,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_Client_WarnsOnceOnATruncatedPackageAndKeepsItsData()
+        public void Client_WarnsOnceOnATruncatedPackageAndKeepsItsData()
         {
             var client = Client();
             Frame(client, 0);
@@ -171,7 +171,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_Meter_DrawsLabelAndBarSizedByScaleScreenAndOffset()
+        public void Meter_DrawsLabelAndBarSizedByScaleScreenAndOffset()
         {
             WriteCfg("[Meter]\nScale = 1.5\nOffsetY = 10\n");
             var client = Client();
@@ -201,7 +201,7 @@ namespace Tests
         [InlineData("stale", false)]
         [InlineData("large", true)]
         [InlineData("hidden", true)]
-        public void J5_Meter_DrawsNothingWhenItShouldNot(string why, bool guiOn)
+        public void Meter_DrawsNothingWhenItShouldNot(string why, bool guiOn)
         {
             var client = Client();
             Frame(client, 0);

@@ -51,7 +51,7 @@ namespace Tests
         private readonly List<string> m_warnings = new List<string>();
 
         [Fact]
-        public void J6_Apply_PatchesEachMethodAndCountsTheOnesThatFail()
+        public void Apply_PatchesEachMethodAndCountsTheOnesThatFail()
         {
             int failed = SafePatch.Apply(new Harmony("tests.safepatch"), typeof(TargetPatches), m_warnings.Add);
 
@@ -68,7 +68,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_FieldRefs_ReadAndWriteFieldsAndAreNullWhenGone()
+        public void FieldRefs_ReadAndWriteFieldsAndAreNullWhenGone()
         {
             var t = new Target();
             var hp = SafePatch.FieldRef<Target, int>("m_hp", m_warnings.Add);
